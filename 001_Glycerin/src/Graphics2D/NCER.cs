@@ -108,10 +108,9 @@ public class NCER : NitroFile {
 			uint partitionDataOffset = reader.ReadUInt32();
 			Utils.AssertPadding(reader.ReadBytes(4), "Two padding u32's in CEBK are not paddding.");
 
-			// This word is always read and discarded, and the warning is always issued, whatever
-			// the word holds.
-			reader.ReadUInt32();
-			Utils.Warning("NCER contains unsupported UCAT subsection.");
+			// This word is the offset of the extended (UCAT) section; 0 means there is none.
+			if (reader.ReadUInt32() != 0)
+				Utils.Warning("NCER contains unsupported UCAT subsection.");
 
 			// All cell headers come first. OAM offsets inside each cell are relative to the end of
 			// the cell header table.
@@ -268,7 +267,7 @@ public class NCER : NitroFile {
 				bool mosaic = (attribute0 & 0x1000) > 0;
 				if (mosaic) Utils.Warning("OAM has Mosaic flag set.");
 				// Colors mode: 0 = 16/16, 1 = 256/1
-				ColorDepth = ((attribute0 & 0x2000) > 0) ? 3 : 4;
+				ColorDepth = ((attribute0 & 0x2000) > 0) ? 4 : 3;
 				int shape = attribute0 >> 14;
 				Utils.AssertIDE(shape != 3, "OAM has invalid shape type 3");
 

@@ -32,7 +32,7 @@ namespace Glycerin.Graphics2D
 		{
 			long nmarStart = reader.BaseStream.Position;
 			animations = new NANR.ABNK(reader);
-			if (SectionCount > 0)
+			if (SectionCount >= 2)
 			{
 				reader.BaseStream.Position = nmarStart + animations.SectionSize;
 				Labl = new LABL(reader);

@@ -279,8 +279,8 @@ namespace Glycerin.Drawing.Graphics2D {
             Rectangle rect = new Rectangle(x0 + fxMin, y0 + fyMin, fxMax - fxMin, fyMax - fyMin);
             if (rect.Width == 0 || rect.Height == 0)
                 return;
-            BitmapData data = bmp.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
-            int* ptrbmp = (int*)data.Scan0.ToPointer();
+            BitmapData data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
+            int* ptrbmp = (int*)data.Scan0.ToPointer() + rect.Y * data.Stride / 4 + rect.X;
             fixed (byte* ptrfrm = &frame[0]) {
                 byte* ptrfrmC = ptrfrm;
                 for (int y = 0; y < rect.Height; ++y) {
@@ -308,9 +308,9 @@ namespace Glycerin.Drawing.Graphics2D {
         internal static unsafe void PaintBG(Bitmap bmp, int bgColor, int xTL, int yTL, int width, int height) {
             if (width == 0 || height == 0)
                 return;
-            BitmapData data = bmp.LockBits(new Rectangle(xTL, yTL, width, height),
+            BitmapData data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
                 ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
-            int* ptr = (int*)data.Scan0.ToPointer();
+            int* ptr = (int*)data.Scan0.ToPointer() + yTL * data.Stride / 4 + xTL;
             for (int y = 0; y < height; ++y) {
                 for (int x = 0; x < width; ++x) {
                     if (*ptr == 0)
@@ -331,10 +331,9 @@ namespace Glycerin.Drawing.Graphics2D {
         /// <param name="fwidth">The width.</param>
         /// <param name="fheight">The height.</param>
         internal static unsafe void PaintOriginIndicator(Bitmap bmp, int xTL, int yTL, int fxMin, int fyMin, int fwidth, int fheight) {
-            Rectangle rect = new Rectangle(xTL, yTL, fwidth + 8, fheight + 8);
-            BitmapData data = bmp.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            BitmapData data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadWrite, PixelFormat.Format32bppArgb);
             // ptrline is the vertical line
-            int* ptrbmp = (int*)data.Scan0.ToPointer();
+            int* ptrbmp = (int*)data.Scan0.ToPointer() + yTL * data.Stride / 4 + xTL;
             int* ptrline = ptrbmp + 4 - fxMin;
             // if y == 0 goes through the middle of the frame
             int* ptrolfln = ptrbmp + (4 - fyMin) * bmp.Width;

@@ -3,7 +3,7 @@ using System.Drawing.Imaging;
 using Glycerin.Graphics2D;
 using System.Collections.Generic;
 using System;
-using Glycerin.Graphics2D.NCER.CEBK;
+using static Glycerin.Graphics2D.NCER.CEBK;
 namespace Glycerin.Drawing.Graphics2D
 {
     public static partial class NCERPainter
@@ -110,6 +110,44 @@ namespace Glycerin.Drawing.Graphics2D
                     if (*ptr > 0) *ptr = (byte)(*ptr+ palOffset);
             }
             return bytes;
+        }
+
+        /// <summary>
+        /// Lays the cell's OAMs down as palette indexes, one byte a pixel, row by row over the
+        /// cell's bounds; 0 is transparent, and an earlier OAM stays on top of a later one.
+        /// </summary>
+        public static unsafe byte[] Cell2Idxs(CellData cell, int leftShift, bool subImages, NCGR ncgr, PartitionData partition, out int xMin, out int xMax, out int yMin, out int yMax)
+        {
+            cell.GetBounds(out xMin, out xMax, out yMin, out yMax);
+            int width = xMax - xMin;
+            byte[] result = new byte[width * (yMax - yMin)];
+            int basetile = partition.Start;
+            if (ncgr.Char.ColorDepth == 4) basetile /= 64;
+            else basetile /= 32;
+            fixed (byte* dest = result)
+            {
+                for (int i = 0; i < cell.OAMCount; i++)
+                {
+                    OAMData oam = cell[i];
+                    byte[] idxs = OAM2Idxs(ncgr, oam, leftShift, subImages, basetile);
+                    // a double-size OAM sits in the middle of its doubled area
+                    int left = oam.X - xMin + (oam.DoubleSize ? oam.Width / 2 : 0);
+                    int top = oam.Y - yMin + (oam.DoubleSize ? oam.Height / 2 : 0);
+                    fixed (byte* src = idxs)
+                    {
+                        for (int y = 0; y < oam.Height; y++)
+                        {
+                            int sy = oam.FlipV ? oam.Height - 1 - y : y;
+                            for (int x = 0; x < oam.Width; x++)
+                            {
+                                int sx = oam.FlipH ? oam.Width - 1 - x : x;
+                                CopyIndex(dest + (top + y) * width + left + x, src + sy * oam.Width + sx);
+                            }
+                        }
+                    }
+                }
+            }
+            return result;
         }
 
         private unsafe static void CopyIndex(byte* dest, byte* src)

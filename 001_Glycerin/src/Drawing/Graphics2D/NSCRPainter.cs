@@ -77,7 +77,7 @@ namespace Glycerin.Drawing.Graphics2D {
                     ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
             int* ptr = (int*)data.Scan0.ToPointer();
 
-            int tile; ushort tiledata; bool hflip, vflip;
+            int tile; int tiledata; bool hflip, vflip;
             byte[] tiledat = new byte[8 * 8];
             int cx = 0, cy = 0, charX = 0, charY = 0;
             for (int id = 0; id < totalTileCount; ++id) {
