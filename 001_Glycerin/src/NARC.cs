@@ -3,7 +3,7 @@ using System.IO;
 using System.Collections.Generic;
 
 
-namespace Glycerin
+namespace Glycerin.Archives
 {
     public class ArrayEnumerator<T> : IEnumerator<T>
     {

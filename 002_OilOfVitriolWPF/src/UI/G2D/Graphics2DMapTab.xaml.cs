@@ -130,7 +130,7 @@ namespace OilOfVitriolWPF.UI.G2D {
 		#region TabMenu Definitions
 		public void CopyToClipboard(object sender, RoutedEventArgs e) {
 			// Passthru to content
-			(((tabs.SelectedItem as TabItem).Content as IClipContent).CopyToClipboard(sender, e));
+			((tabs.SelectedItem as TabItem).Content as IClipContent).CopyToClipboard(sender, e);
 		}
 		public void HandleKeyUp(object source, KeyEventArgs e) {
 			// Keys go to the map viewer whichever tab is selected.

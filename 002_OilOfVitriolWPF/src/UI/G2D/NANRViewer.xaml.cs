@@ -207,9 +207,9 @@ namespace OilOfVitriolWPF.UI.G2D {
 			foreach (MenuItem mi in this.rorMenu.Items)
 				mi.IsChecked = false;
 			(sender as MenuItem).IsChecked = true;
-            if (sender == this.ror_zzItem) NANRPainter.originLoc = NANRPainter.OriginLocation.ZZ;
-            else if (sender == this.ror_ccItem) NANRPainter.originLoc = NANRPainter.OriginLocation.CC;
-            else if (sender == this.ror_fcItem) NANRPainter.originLoc = NANRPainter.OriginLocation.FC;
+            if (sender == this.ror_zzItem) NANRPainter.originLoc = NANRPainter.OriginLocation.ZEROZERO;
+            else if (sender == this.ror_ccItem) NANRPainter.originLoc = NANRPainter.OriginLocation.CELLCENTER;
+            else if (sender == this.ror_fcItem) NANRPainter.originLoc = NANRPainter.OriginLocation.FRAMECENTER;
 
 			this.RefreshImages();
 		}
@@ -230,13 +230,13 @@ namespace OilOfVitriolWPF.UI.G2D {
 				mi.IsChecked = false;
 			(sender as MenuItem).IsChecked = true;
 
-			if (sender == this.prnd_noneItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.None;
-            else if (sender == this.prnd_floorItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.Floor;
-            else if (sender == this.prnd_ceilItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.Ceiling;
-            else if (sender == this.prnd_roundItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.Round;
-            else if (sender == this.prnd_tozeroItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.TowardsZero;
-            else if (sender == this.prnd_fromzeroItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.AwayFromZero;
-			else if (sender == this.prnd_nofracItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.NoFraction;
+			if (sender == this.prnd_noneItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.NONE;
+            else if (sender == this.prnd_floorItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.FLOOR;
+            else if (sender == this.prnd_ceilItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.CEIL;
+            else if (sender == this.prnd_roundItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.ROUND;
+            else if (sender == this.prnd_tozeroItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.TOZERO;
+            else if (sender == this.prnd_fromzeroItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.FROMZERO;
+			else if (sender == this.prnd_nofracItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.NOFRACT;
 
 			this.RefreshImages();
 		}

@@ -51,7 +51,7 @@ namespace OilOfVitriolWPF.UI.G2D
             }
         }
 
-        private NCGRPainter.NCGRDrawMode drawMode = Glycerin.Drawing.Graphics2D.NCGRPainter.NCGRDrawMode.Linear;
+        private NCGRPainter.NCGRDrawMode drawMode = Glycerin.Drawing.Graphics2D.NCGRPainter.NCGRDrawMode.LINEAR;
 
         public NCGRPainter.NCGRDrawMode DrawMode
         {
@@ -151,13 +151,13 @@ namespace OilOfVitriolWPF.UI.G2D
             switch ((sender as MenuItem).Header.ToString().ToLower())
             {
                 case "linear":
-                    DrawMode = NCGRPainter.NCGRDrawMode.Linear;
+                    DrawMode = NCGRPainter.NCGRDrawMode.LINEAR;
                     break;
                 case "tiled":
-                    DrawMode = NCGRPainter.NCGRDrawMode.Tiled;
+                    DrawMode = NCGRPainter.NCGRDrawMode.TILED;
                     break;
                 case "blocked":
-                    DrawMode = NCGRPainter.NCGRDrawMode.Blocked;
+                    DrawMode = NCGRPainter.NCGRDrawMode.BLOCKED;
                     break;
             }
             (sender as MenuItem).IsChecked = true;

@@ -173,23 +173,23 @@ namespace OilOfVitriolWPF.UI.G2D {
               break;
             case 2:
               // ARGB32
-              NCLRWriter.WriteRaw(fstream, this.nclr, NCLRWriter.ColorFormat.ARGB32);
+              NCLRWriter.WriteRaw(fstream, this.nclr, NCLRWriter.ColorFormat.Format_32bpc_argb);
               break;
             case 3:
               // RGBA32
-              NCLRWriter.WriteRaw(fstream, this.nclr, NCLRWriter.ColorFormat.RGBA32);
+              NCLRWriter.WriteRaw(fstream, this.nclr, NCLRWriter.ColorFormat.Format_32bpc_bgra);
               break;
             case 4:
               // RGB24
-              NCLRWriter.WriteRaw(fstream, this.nclr, NCLRWriter.ColorFormat.RGB24);
+              NCLRWriter.WriteRaw(fstream, this.nclr, NCLRWriter.ColorFormat.Format_24bpc_rgb);
               break;
             case 5:
               // BGR24
-              NCLRWriter.WriteRaw(fstream, this.nclr, NCLRWriter.ColorFormat.BGR24);
+              NCLRWriter.WriteRaw(fstream, this.nclr, NCLRWriter.ColorFormat.Format_24bpc_bgr);
               break;
             case 6:
               // BGR555
-              NCLRWriter.WriteRaw(fstream, this.nclr, NCLRWriter.ColorFormat.BGR555);
+              NCLRWriter.WriteRaw(fstream, this.nclr, NCLRWriter.ColorFormat.Format_16bpc_bgr555);
               break;
           }
           fstream.Close();

@@ -206,27 +206,27 @@ namespace OilOfVitriolWPF.UI.G2D {
 			foreach (MenuItem item in screenSizeMenu.Items) item.IsChecked = false;
 			(sender as MenuItem).IsChecked = true;
 			if (sender == normalSizeItem) {
-				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.Normal;
+				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.NORMAL_256x256;
 				DisplayError("Set Screen size to Normal (256x256).");
 			}
 			else if (sender == wideSizeItem) {
-				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.Wide;
+				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.WIDE_512x256;
 				DisplayError("Set Screen size to Wide (512x256).");
 			}
 			else if (sender == longSizeItem) {
-				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.Long;
+				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.LONG_256x512;
 				DisplayError("Set Screen size to Long (512x256).");				
 			}
 			else if (sender == largeSizeItem) {
-				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.Large;
+				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.LARGE_512x512;
 				DisplayError("Set Screen size to Large (512x512).");
 			}
 			else if (sender == hugeSizeItem) {
-				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.Huge;
+				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.HUGE_1024x1024;
 				DisplayError("Set Screen size to Huge (1024x1024).");
 			}
 			else if (sender == insaneSizeItem) {
-				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.Insane;
+				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.INSANE_4096x4096;
 				DisplayError("Set Screen size to Insane (4096x4096).");
 			}
 			else throw new Exception("Unknown sender for screen size menu click handler.");
@@ -241,22 +241,22 @@ namespace OilOfVitriolWPF.UI.G2D {
 			if (e.KeyboardDevice.IsKeyDown(Key.LeftShift) || e.KeyboardDevice.IsKeyDown(Key.RightShift)) {
 				switch (NSCRPainter.ScreenSize) {
 					default: return;
-					case NSCRPainter.ScreenSizes.Normal:
+					case NSCRPainter.ScreenSizes.NORMAL_256x256:
 						ScreenSizeItem_Click(insaneSizeItem, e);
 						break;
-					case NSCRPainter.ScreenSizes.Wide:
+					case NSCRPainter.ScreenSizes.WIDE_512x256:
 						ScreenSizeItem_Click(normalSizeItem, e);
 						break;
-					case NSCRPainter.ScreenSizes.Long:
+					case NSCRPainter.ScreenSizes.LONG_256x512:
 						ScreenSizeItem_Click(wideSizeItem, e);
 						break;
-					case NSCRPainter.ScreenSizes.Large:
+					case NSCRPainter.ScreenSizes.LARGE_512x512:
 						ScreenSizeItem_Click(longSizeItem, e);
 						break;
-					case NSCRPainter.ScreenSizes.Huge:
+					case NSCRPainter.ScreenSizes.HUGE_1024x1024:
 						ScreenSizeItem_Click(largeSizeItem, e);
 						break;
-					case NSCRPainter.ScreenSizes.Insane:
+					case NSCRPainter.ScreenSizes.INSANE_4096x4096:
 						ScreenSizeItem_Click(hugeSizeItem, e);
 						break;
 				}
@@ -264,22 +264,22 @@ namespace OilOfVitriolWPF.UI.G2D {
 			else {
 				switch (NSCRPainter.ScreenSize) {
 					default: return;
-					case NSCRPainter.ScreenSizes.Normal:
+					case NSCRPainter.ScreenSizes.NORMAL_256x256:
 						ScreenSizeItem_Click(wideSizeItem, e);
 						break;
-					case NSCRPainter.ScreenSizes.Wide:
+					case NSCRPainter.ScreenSizes.WIDE_512x256:
 						ScreenSizeItem_Click(longSizeItem, e);
 						break;
-					case NSCRPainter.ScreenSizes.Long:
+					case NSCRPainter.ScreenSizes.LONG_256x512:
 						ScreenSizeItem_Click(largeSizeItem, e);
 						break;
-					case NSCRPainter.ScreenSizes.Large:
+					case NSCRPainter.ScreenSizes.LARGE_512x512:
 						ScreenSizeItem_Click(hugeSizeItem, e);
 						break;
-					case NSCRPainter.ScreenSizes.Huge:
+					case NSCRPainter.ScreenSizes.HUGE_1024x1024:
 						ScreenSizeItem_Click(insaneSizeItem, e);
 						break;
-					case NSCRPainter.ScreenSizes.Insane:
+					case NSCRPainter.ScreenSizes.INSANE_4096x4096:
 						ScreenSizeItem_Click(normalSizeItem, e);
 						break;
 				}
