@@ -14,10 +14,10 @@ namespace OilOfVitriolWPF.UI.G2D
     public partial class Graphics2DCellsTab : UserControl, IClipContent
     {
         /// <summary>
-        /// Shared frame delay for the animated viewers; it is static, so every tab instance sees
-        /// the same value.
+        /// Shared frame delay for the animated viewers, one DS display frame (1/60 s) in
+        /// milliseconds; it is static, so every tab instance sees the same value.
         /// </summary>
-        public static int DSFrameDelay = 1;
+        public static int DSFrameDelay = 16;
 
         public Graphics2DCellsTab()
         {

@@ -64,10 +64,10 @@ namespace OilOfVitriolWPF.UI.G2D {
 			this.timer = new DispatcherTimer();
 			this.timer.Tick += new EventHandler(this.timer_Tick);
 			// One tick stands for one console frame, and timer_Tick counts ticks against each
-			// frame's delay. The timer starts stopped; it is started when "Show all animations" is
-			// unchecked.
+			// frame's delay. The timer runs from the start, so a loaded animation plays; it stops
+			// while "Show all animations" is checked.
 			this.timer.Interval = new TimeSpan(0, 0, 0, 0, Graphics2DCellsTab.DSFrameDelay);
-			this.timer.Stop();
+			this.timer.Start();
         }
 		#endregion
 

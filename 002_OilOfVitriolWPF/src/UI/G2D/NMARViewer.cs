@@ -94,6 +94,11 @@ namespace OilOfVitriolWPF.UI.G2D
                 NMCR nmcr = subViewer.NMCR;
                 NANR nanr = subViewer.SubViewer.NANR;
                 
+                // Created on the first tick after an animation change, since ChangeAnimation sets
+                // these to null; the frame step below may already write into them.
+                if (innerAnimProgress == null) innerAnimProgress = new int[nanr.Abnk.AnimationCount];
+                if (innerAnimFrames == null) innerAnimFrames = new FrameSet(nanr.Abnk.AnimationCount);
+
                 // The outer animation advances one tick at a time; when its progress reaches the
                 // current frame's delay it moves to the next frame, wrapping to 0.
                 NANR.ABNK.Animation animation = nmar.Abnk[currentAnimation];
@@ -131,11 +136,6 @@ namespace OilOfVitriolWPF.UI.G2D
                     }
                     changed = true;
                 }
-
-                // Created on the first tick after an animation change, since ChangeAnimation sets
-                // these to null.
-                if (innerAnimProgress == null) innerAnimProgress = new int[nanr.Abnk.AnimationCount];
-                if (innerAnimFrames == null) innerAnimFrames = new FrameSet(nanr.Abnk.AnimationCount);
 
                 NMCR.MCBK.Mapping activeMapping = nmcr.Mcbk[animation[frame].FrameIdx];
 

@@ -187,10 +187,10 @@ namespace OilOfVitriolWPF.UI.G2D {
 				}
 				b.Save(saver.FileName, ImageFormat.Png);
 				b.Dispose();
-				DisplayError("NCGR saved as PNG to " + saver.FileName);
+				DisplayError("NSCR saved as PNG to " + saver.FileName);
 			}
 			catch (Exception ex) {
-				DisplayError("Error while saving NCGR as PNG: " + ex.Message);
+				DisplayError("Error while saving NSCR as PNG: " + ex.Message);
 			}
 		}
 
@@ -215,7 +215,7 @@ namespace OilOfVitriolWPF.UI.G2D {
 			}
 			else if (sender == longSizeItem) {
 				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.LONG_256x512;
-				DisplayError("Set Screen size to Long (512x256).");				
+				DisplayError("Set Screen size to Long (256x512).");				
 			}
 			else if (sender == largeSizeItem) {
 				NSCRPainter.ScreenSize = NSCRPainter.ScreenSizes.LARGE_512x512;
