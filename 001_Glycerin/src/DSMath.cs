@@ -36,16 +36,15 @@ namespace Glycerin
 		}
 		
 		/// <summary>
-		/// Takes two Q4.12 fixed point integers and returns the fixed point product.
+		/// Takes two signed (two's complement) Q4.12 fixed point integers and returns the fixed
+		/// point product.
 		/// </summary>
 		/// <param name="a">The first factor.</param>
 		/// <param name="b">The second factor.</param>
 		/// <returns><c>int((<paramref name="a"/> * <paramref name="b"/>) &gt;&gt; 12)</c></returns>
 		public static ushort MultiplyV16(ushort a, ushort b)
 		{
-			bool a_sign = ((a & 0x8000) == (b & 0x8000));
-			int full_product = ((a & 0x7FFF) * (b & 0x7FFF)) >> 12;
-			return (ushort)(full_product | (a_sign ? 0 : 0x8000));
+			return (ushort)(((short)a * (short)b) >> 12);
 		}
 		
 		/// <summary>

@@ -289,7 +289,7 @@ namespace Glycerin.Archives
         private string magicHeader;
         private uint sectionSize;
 
-        public long GMIFEnd { get { return gmifStart - 4 + sectionSize; } }
+        public long GMIFEnd { get { return gmifStart - 8 + sectionSize; } }
         public string MagicHeader { get { return magicHeader; } }
         public uint SectionSize { get { return sectionSize; } }
 
@@ -335,7 +335,7 @@ namespace Glycerin.Archives
                 if(extension.Length == 0)
                     extension = "dat";
 
-                string name = string.Format("{0:g" + ("" + fat.Length).Length + "}", i);
+                string name = string.Format("{0:d" + ("" + fat.Length).Length + "}.{1}", i, extension);
 
                 NFile file = new NFile(name);
                 dir.Add(file);

@@ -33,9 +33,9 @@ namespace Glycerin
 
             cebk = new CEBK(reader);
             long offset = reader.BaseStream.Position;
-            // With one or two sections the second may be LABL or UEXT, so LABL is tried first and
-            // on a magic mismatch the stream is rewound and read as UEXT.
-            if (SectionCount <= 2) {
+            // With two sections the second may be LABL or UEXT, so LABL is tried first and on a
+            // magic mismatch the stream is rewound and read as UEXT.
+            if (SectionCount == 2) {
                 try {
                     labl = new LABL(reader);
                 } catch (AssertionFailedException) {
@@ -182,8 +182,8 @@ namespace Glycerin
                 }
 
                 /// <summary>
-                /// Computed from the OAMs when no stored bounds exist; the extra 1 makes the span
-                /// inclusive. With no OAMs this overflows from int.MinValue - int.MaxValue.
+                /// Computed from the OAMs when no stored bounds exist; X + Width is already the
+                /// exclusive end. With no OAMs this overflows from int.MinValue - int.MaxValue.
                 /// </summary>
                 public virtual int Width {
                     get {
@@ -193,7 +193,7 @@ namespace Glycerin
                             min = Math.Min(min, this[i].X);
                             max = Math.Max(max, (this[i].X + this[i].Width));
                         }
-                        return max - min + 1;
+                        return max - min;
 
                     }
                 }
@@ -205,7 +205,7 @@ namespace Glycerin
                             min = Math.Min(min, this[i].Y);
                             max = Math.Max(max, (this[i].Y + this[i].Height));
                         }
-                        return max - min + 1;
+                        return max - min;
                     }
                 }
 

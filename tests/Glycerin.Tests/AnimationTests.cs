@@ -66,6 +66,14 @@ namespace Glycerin.Tests
         }
 
         [Fact]
+        public void MultiplyV16MultipliesSignedQ4_12Values()
+        {
+            // -1 * 0.5 = -0.5 and -0.5 * -0.5 = 0.25
+            Assert.Equal((ushort)0xF800, DSMath.MultiplyV16(0xF000, 0x0800));
+            Assert.Equal((ushort)0x0400, DSMath.MultiplyV16(0xF800, 0xF800));
+        }
+
+        [Fact]
         public void AFrameThatNeitherTurnsNorScalesPaintsTheCellAsItIs()
         {
             NANR nanr = Nanr(1, new[] { new[] { 0, 1, 0, 0 } });

@@ -48,6 +48,35 @@ namespace Glycerin.Tests
         }
 
         [Fact]
+        public void APngWriterKeepsEveryDataChunkOfALargeFrame()
+        {
+            Bitmap Noise(int seed)
+            {
+                System.Random random = new System.Random(seed);
+                Bitmap bmp = new Bitmap(64, 64);
+                for (int y = 0; y < 64; y++)
+                    for (int x = 0; x < 64; x++)
+                        bmp.SetPixel(x, y, Color.FromArgb(255, random.Next(256), random.Next(256), random.Next(256)));
+                return bmp;
+            }
+            using Bitmap first = Noise(1), second = Noise(2);
+            MemoryStream own = new MemoryStream();
+            second.Save(own, System.Drawing.Imaging.ImageFormat.Png);
+            int chunks = Count(own.ToArray(), "IDAT");
+            Assert.True(chunks > 1);
+
+            MemoryStream output = new MemoryStream();
+            APngWriter writer = new APngWriter(output, 2, 0);
+            writer.WriteFrame(first, 16);
+            writer.WriteFrame(second, 16);
+            writer.Close();
+            Assert.Equal(chunks, Count(output.ToArray(), "fdAT"));
+            using var png = SixLabors.ImageSharp.Image.Load<Rgba32>(output.ToArray());
+            Color last = first.GetPixel(63, 63);
+            Assert.Equal(new Rgba32(last.R, last.G, last.B, 255), png[63, 63]);
+        }
+
+        [Fact]
         public void APngWriterHoldsToItsFrameCount()
         {
             APngWriter writer = new APngWriter(new MemoryStream(), 1, 0);

@@ -41,6 +41,18 @@ namespace Glycerin.Tests
         }
 
         [Fact]
+        public void BlockedDrawingDrawsANarrowRestAsOneColumn()
+        {
+            // 5x4 tiles: a block of 4x4 tiles (0-15), then a column of one tile (16-19)
+            NCGR ncgr = Ncgr(Tiles(20, (t, x, y) => t % 15 + 1), 5, 4);
+            NCLR nclr = Nclr(16);
+            using Bitmap blocked = NCGRPainter.NCGR2BMP(ncgr, nclr, NCGRPainter.NCGRDrawMode.BLOCKED, false);
+            Assert.Equal(1, Index(blocked, 31, 31, nclr));
+            Assert.Equal(2, Index(blocked, 32, 0, nclr));
+            Assert.Equal(5, Index(blocked, 39, 31, nclr));
+        }
+
+        [Fact]
         public void Reads8bppPixelsAsWholeBytes()
         {
             NCGR ncgr = Ncgr(Tiles(1, (t, x, y) => 100 + y * 8 + x), 1, 1, depth: 4);

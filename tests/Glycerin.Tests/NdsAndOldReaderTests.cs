@@ -76,6 +76,26 @@ namespace Glycerin.Tests
         }
 
         [Fact]
+        public void NCERoldReadsACellBankAloneAndMeasuresItsCells()
+        {
+            NCERold ncer = new NCERold(Reader(Nitro("RECN", Cebk(new[] { new[] { Oam(0, 0, 0, 0, 1) } }))));
+            Assert.Null(ncer.Labl);
+            Assert.Equal((8, 8), (ncer.Cebk[0].Width, ncer.Cebk[0].Height));
+        }
+
+        [Fact]
+        public void NARCLeavesTheReaderAtTheEndOfItsFileData()
+        {
+            byte[] file = Nitro("CRAN",
+                Section("BTAF", w => { w.Write(1u); w.Write(0u); w.Write(4u); }),
+                Section("BTNF", w => { w.Write(4u); w.Write((ushort)0); w.Write((ushort)1); }),
+                Section("GMIF", w => w.Write("RLCN"u8)));
+            BinaryReader reader = Reader(file);
+            new Glycerin.Archives.NARC(reader);
+            Assert.Equal(file.Length, reader.BaseStream.Position);
+        }
+
+        [Fact]
         public void NSCROldReadsTileEntries()
         {
             NSCROld nscr = new NSCROld(Reader(NscrBytes(16, 8, 0, 0x0001, 0x5C07)));

@@ -46,9 +46,9 @@ namespace Glycerin.Graphics2D {
         public static bool IsNSCR(string filename) {
             // Opens the file only to peek the first four chars; a file shorter than four bytes
             // yields a shorter string and so returns false.
-            BinaryReader br = new BinaryReader(File.OpenRead(filename));
+            using BinaryReader br = new BinaryReader(File.OpenRead(filename));
             string s = new string(br.ReadChars(4));
-            br.BaseStream.Position -= 4;
+            br.BaseStream.Position = 0;
             br.Close();
             // The magic is stored byte-reversed, so a screen file reads as "RCSN".
             return s == "RCSN";

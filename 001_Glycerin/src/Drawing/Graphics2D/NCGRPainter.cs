@@ -89,9 +89,10 @@ public static class NCGRPainter {
 		}
 
 		// now draw the leg
-		// lower must divide and be either half or equal to height
+		// a leg is at most as wide as it is high; wider ones are split into square legs, and a
+		// narrower rest is drawn as one leg
 
-		if (ntx != nty / 2 && ntx != nty) {
+		if (ntx > nty) {
 			int k = 8;
 			while (k > nty)
 				k /= 2;

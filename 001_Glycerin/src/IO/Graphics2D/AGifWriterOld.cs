@@ -48,14 +48,15 @@ internal class AGifWriterOld {
 		subWriter.Write(new byte[] {0x21, 0xFF, 0x0B, 0x4E, 0x45, 0x54, 0x53, 0x43, 0x41, 0x50,
 			0x45, 0x32, 0x2E, 0x30, 0x03, 0x01, 0x00, 0x00, 0x00});
 
-		// Set delayX1/100
-		outputData[785] = unchecked((byte)(delay & 0xFF));
-		outputData[786] = unchecked((byte)(delay >> 8));
+		// Set delayX1/100 from the delay in milliseconds
+		outputData[785] = unchecked((byte)(delay / 10 & 0xFF));
+		outputData[786] = unchecked((byte)(delay / 10 >> 8));
 
-		// Set transparency flag. First, clear alpha flag. bcd(1) are unmodified.
-		outputData[798] = (byte)(outputData[798] & 0b1000_0111);
+		// The image descriptor's packed field: a local colour table of 256 entries, the palette
+		// written after the descriptor below.
+		outputData[798] = 0b1000_0111;
 
-		// Write the graphical control extension
+		// Write the graphical control extension and the image descriptor
 		subWriter.Write(outputData, 781, 18);
 
 		// Write the global palette
@@ -76,14 +77,15 @@ internal class AGifWriterOld {
 		image.Save(ms, System.Drawing.Imaging.ImageFormat.Gif);
 		byte[] outputData = ms.ToArray();
 
-		// Set delayX1/100
-		outputData[785] = unchecked((byte)(delay & 0xFF));
-		outputData[786] = unchecked((byte)(delay >> 8));
+		// Set delayX1/100 from the delay in milliseconds
+		outputData[785] = unchecked((byte)(delay / 10 & 0xFF));
+		outputData[786] = unchecked((byte)(delay / 10 >> 8));
 
-		// Set transparency flag. First, clear alpha flag. bcd(1) are unmodified.
-		outputData[798] = (byte)(outputData[798] & 0b1000_0111);
+		// The image descriptor's packed field: a local colour table of 256 entries, the palette
+		// written after the descriptor below.
+		outputData[798] = 0b1000_0111;
 
-		// Write the graphical control extension
+		// Write the graphical control extension and the image descriptor
 		subWriter.Write(outputData, 781, 18);
 
 		// Write the global palette

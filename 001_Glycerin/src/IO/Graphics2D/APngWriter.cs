@@ -44,7 +44,8 @@ namespace Glycerin.IO.Graphics2D
 			writer.Write(new byte[] {137, 80, 78, 71, 13, 10, 26, 10});
 		}
 
-		private unsafe void CopyChunk(byte* chunksStart, string chunkType)
+		/// <returns>The start of the chunk after the copied one.</returns>
+		private unsafe byte* CopyChunk(byte* chunksStart, string chunkType)
 		{
 			byte* pngByteIter = chunksStart;
 			bool chunkFound = false;
@@ -82,6 +83,7 @@ namespace Glycerin.IO.Graphics2D
 				}
 			}
 			writer.Write(chunk);
+			return pngByteIter;
 		}
 
 		private unsafe void WriteacTLChunk( )
@@ -135,7 +137,8 @@ namespace Glycerin.IO.Graphics2D
 			writer.Write(fcTL);
 		}
 
-		unsafe private void WritefdATChunk( byte* chunksStart )
+		/// <returns>The start of the chunk after the IDAT chunk that was written as fdAT.</returns>
+		unsafe private byte* WritefdATChunk( byte* chunksStart )
 		{
 			byte* pngByteIter = chunksStart;
 			bool chunkFound = false;
@@ -180,6 +183,7 @@ namespace Glycerin.IO.Graphics2D
 				this.WritePNGu32(d+12+(int)chunkLen, crc);
 			}
 			writer.Write(chunk);
+			return pngByteIter + 4; // past the CRC of the IDAT
 		}
 
 		private void WriteIENDChunk()
@@ -206,8 +210,10 @@ namespace Glycerin.IO.Graphics2D
 				WritefcTLChunk(frame.Width, frame.Height, 0, 0, (ushort)(delay & 0xFFFF),
 						APNG_DISPOSE_OP.APNG_DISPOSE_OP_BACKGROUND,
 						APNG_BLEND_OP.APNG_BLEND_OP_SOURCE);
+				// The image data may be split over several IDAT chunks in a row; each is copied.
 				fixed(byte* pngStart = &pngData[8])
-					CopyChunk(pngStart, "IDAT");
+					for(byte* next = CopyChunk(pngStart, "IDAT"); ReadPNGString(next + 4, 4) == "IDAT"; )
+						next = CopyChunk(next, "IDAT");
 			}
 			else
 			{
@@ -215,7 +221,8 @@ namespace Glycerin.IO.Graphics2D
 						APNG_DISPOSE_OP.APNG_DISPOSE_OP_BACKGROUND,
 						APNG_BLEND_OP.APNG_BLEND_OP_SOURCE);
 				fixed(byte* pngStart = &pngData[8])
-					WritefdATChunk(pngStart); 
+					for(byte* next = WritefdATChunk(pngStart); ReadPNGString(next + 4, 4) == "IDAT"; )
+						next = WritefdATChunk(next);
 			}
 
 			framesWritten++;
