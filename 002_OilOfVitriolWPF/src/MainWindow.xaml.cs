@@ -62,9 +62,17 @@ namespace OilOfVitriolWPF
             foreach (var o in (e.Data.GetData(DataFormats.FileDrop) as Array))
             {
                 string fileName = o as string;
-                // Opening the file first makes an unreadable path throw before any FileRectangle
-                // receives it. The stream is closed in finally.
-                Stream fs = File.OpenRead(fileName);
+                // Opening the file first rejects an unreadable path, such as a folder or a locked
+                // file, before any FileRectangle receives it. The stream is closed in finally.
+                Stream fs;
+                try
+                {
+                    fs = File.OpenRead(fileName);
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    continue;
+                }
                 try
                 {
                     // Every dropped file is offered to every file slot of both tabs.

@@ -98,7 +98,18 @@ namespace OilOfVitriolWPF.UI
                 return true;
             if (string.IsNullOrEmpty(this.filePath) || !File.Exists(this.filePath))
                 return false;
-            using (FileStream fs = File.OpenRead(filePath))
+            FileStream fs;
+            try
+            {
+                fs = File.OpenRead(filePath);
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                if (errPrinter != null)
+                    errPrinter("Could not open file '" + filePath + "'; " + e.Message);
+                return false;
+            }
+            using (fs)
             {
                 string res = validator(fs);
                 if (!string.IsNullOrEmpty(res))

@@ -100,8 +100,10 @@ namespace OilOfVitriolWPF.UI.G2D {
 
             // With "Ignore frames of length 0" checked, the loop keeps advancing while the next
             // frame's delay is also reached. A zero-delay frame is always reached at progress 0,
-            // so it is skipped within the same tick. Unchecked, the loop advances at most one
-            // frame per tick, so a zero-delay frame still shows for one tick.
+            // so it is skipped within the same tick; once every frame has been passed, as when all
+            // delays are 0, the loop stops. Unchecked, the loop advances at most one frame per
+            // tick, so a zero-delay frame still shows for one tick.
+            int startFrame = this.currentFrame;
             while (this.currentProgress >= currentAnim.GetDelay(this.currentFrame)) {
                 // Wraps to frame 0 after the last frame so the animation loops. If FrameCount is
                 // 0, the modulo throws.
@@ -109,7 +111,7 @@ namespace OilOfVitriolWPF.UI.G2D {
                 this.currentProgress = 0;
                 moved = true;
 
-				if (!this.ignore0lengthItem.IsChecked)
+				if (!this.ignore0lengthItem.IsChecked || this.currentFrame == startFrame)
 					break;
             }
 
@@ -133,8 +135,9 @@ namespace OilOfVitriolWPF.UI.G2D {
 			this.currentAnimation = newAnim;
 			this.currentFrame = 0;
 			this.currentProgress = 0;
-			// This assumes a NANR is loaded. The box only has items after ChangedNANRHandler, and
-			// a SelectedIndex of -1 after Items.Clear is mapped to 0.
+			// Clearing the box for a NANR set to null raises this with no NANR loaded. A
+			// SelectedIndex of -1 after Items.Clear is mapped to 0.
+			if (this.nanr == null) return;
 			NANR.ABNK.Animation anim = this.nanr.Abnk[newAnim];
 			this.frameCache = new BitmapSource[anim.FrameCount];
 			this.RefreshImages();
@@ -211,7 +214,8 @@ namespace OilOfVitriolWPF.UI.G2D {
             else if (sender == this.ror_ccItem) NANRPainter.originLoc = NANRPainter.OriginLocation.CELLCENTER;
             else if (sender == this.ror_fcItem) NANRPainter.originLoc = NANRPainter.OriginLocation.FRAMECENTER;
 
-			this.RefreshImages();
+			// Frames cached with the old option are dropped before redrawing.
+			this.ClearCache();
 		}
 		private void rrItem_Click(object sender, RoutedEventArgs e) {
 			foreach (MenuItem mi in this.rrMenu.Items)
@@ -223,7 +227,7 @@ namespace OilOfVitriolWPF.UI.G2D {
             else if (sender == this.rr_pid2Item) NANRPainter.piMultiplier = 0.5;
             else if (sender == this.rr_pid4Item) NANRPainter.piMultiplier = 0.25;
 
-			this.RefreshImages();
+			this.ClearCache();
 		}
 		private void prndItem_Click(object sender, RoutedEventArgs e) {
 			foreach (MenuItem mi in this.prndMenu.Items)
@@ -238,7 +242,7 @@ namespace OilOfVitriolWPF.UI.G2D {
             else if (sender == this.prnd_fromzeroItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.FROMZERO;
 			else if (sender == this.prnd_nofracItem) NANRPainter.positionRounding = NANRPainter.PositionRounding.NOFRACT;
 
-			this.RefreshImages();
+			this.ClearCache();
 		}
 		#endregion
 
@@ -302,6 +306,7 @@ namespace OilOfVitriolWPF.UI.G2D {
                 currentY += bmpsData.Height;
                 bmps[i].UnlockBits(bmpsData);
                 result.UnlockBits(resultData);
+                bmps[i].Dispose();
             }
             return result;
         }

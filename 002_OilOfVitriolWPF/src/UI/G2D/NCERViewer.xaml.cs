@@ -38,8 +38,8 @@ namespace OilOfVitriolWPF.UI.G2D
         }
         private NCLR NCLR
         {
-            // RefreshImages checks both SubViewer levels before reading this.
-            get { return (SubViewer == null) ? null : SubViewer.SubViewer.NCLR; }
+            // Null while either SubViewer level is missing.
+            get { return (SubViewer == null || SubViewer.SubViewer == null) ? null : SubViewer.SubViewer.NCLR; }
         }
         private NCGRViewer subViewer;
         public NCGRViewer SubViewer
@@ -234,6 +234,7 @@ namespace OilOfVitriolWPF.UI.G2D
                 h += imageData.Height;
                 images[k].UnlockBits(imageData);
                 final.UnlockBits(fdata);
+                images[k].Dispose();
             }
             return final;
         }
@@ -348,6 +349,10 @@ namespace OilOfVitriolWPF.UI.G2D
                         {
                             sub.Add(sub2[j]);
                         }
+                        else
+                        {
+                            sub2[j].Dispose();
+                        }
                     }
                 }
             }
@@ -381,6 +386,7 @@ namespace OilOfVitriolWPF.UI.G2D
                         *(desti + (x + row * width) + col) = *(srci + row * bit.Width + col);
                 bit.UnlockBits(datasrc);
                 x += bit.Width + 4;
+                bit.Dispose();
             }
             target.UnlockBits(datadest);
             System.Windows.Clipboard.SetImage(OilOfVitriol.Utils.ImageUtils.BMP2BitmapSource(target));

@@ -93,8 +93,8 @@ namespace OilOfVitriolWPF.UI.G2D
         {
             // When bit 0 of Char.Unknown3 is clear, the tiled mode is selected through the menu
             // handler so the check mark follows. That path redraws only if the mode actually
-            // changes, and otherwise falls back to the redraw below.
-            if ((this.ncgr.Char.Unknown3 & 1) == 0)
+            // changes, so with the tiled mode already set it falls back to the redraw below.
+            if ((this.ncgr.Char.Unknown3 & 1) == 0 && drawMode != NCGRPainter.NCGRDrawMode.TILED)
             {
                 // Items[1] is the "Tiled" entry in the XAML order Linear, Tiled, Blocked.
                 DrawModeMenuItem_Click(this.drawModeMenu.Items[1], new RoutedEventArgs());
@@ -215,7 +215,7 @@ namespace OilOfVitriolWPF.UI.G2D
                 DisplayError("Cannot copy no NCGR to the clipboard.");
                 return;
             }
-            if (subViewer.NCLR == null)
+            if (subViewer == null || subViewer.NCLR == null)
             {
                 DisplayError("An NCLR is required for an NCGR to be displayed.");
                 return;
@@ -238,7 +238,7 @@ namespace OilOfVitriolWPF.UI.G2D
                 DisplayError("Cannot copy no NCGR to the clipboard.");
                 return;
             }
-            if (subViewer.NCLR == null)
+            if (subViewer == null || subViewer.NCLR == null)
             {
                 DisplayError("An NCLR is required for an NCGR to be displayed.");
                 return;
@@ -262,7 +262,7 @@ namespace OilOfVitriolWPF.UI.G2D
                 {
                     // Repaints at full quality from the model instead of converting the on-screen
                     // BitmapSource back to a file image.
-                    Bitmap image = NCGRPainter.NCGR2BMP(
+                    using Bitmap image = NCGRPainter.NCGR2BMP(
                         this.NCGR,
                         this.SubViewer.NCLR,
                         this.DrawMode,
@@ -290,7 +290,7 @@ namespace OilOfVitriolWPF.UI.G2D
                 DisplayError("Cannot copy no NCGR to the clipboard.");
                 return;
             }
-            if (subViewer.NCLR == null)
+            if (subViewer == null || subViewer.NCLR == null)
             {
                 DisplayError("An NCLR is required for an NCGR to be displayed.");
                 return;
@@ -308,7 +308,7 @@ namespace OilOfVitriolWPF.UI.G2D
                 {
                     // Writes only the NCGR data; the palette check above is a precondition even
                     // though the NCLR is not written.
-                    Stream outStream = System.IO.File.Create(saveDialog.FileName);
+                    using Stream outStream = System.IO.File.Create(saveDialog.FileName);
                     NCGRWriter.WriteNCGR(outStream, ncgr);
                     outStream.Close();
                     DisplayError("NCGR saved to " + saveDialog.FileName);

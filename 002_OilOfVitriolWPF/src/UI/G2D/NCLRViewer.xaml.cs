@@ -136,7 +136,7 @@ namespace OilOfVitriolWPF.UI.G2D {
         try {
           // The PNG is rendered again from the palette at the current zoom rather than taken from
           // the on-screen image.
-          System.Drawing.Bitmap bitmap = NCLRPainter.NCLR2BMP(this.NCLR, this.scale);
+          using System.Drawing.Bitmap bitmap = NCLRPainter.NCLR2BMP(this.NCLR, this.scale);
           bitmap.Save(dialog.FileName, ImageFormat.Png);
           bitmap.Dispose();
           this.DisplayError("NCLR saved as PNG to " + dialog.FileName);
@@ -176,7 +176,7 @@ namespace OilOfVitriolWPF.UI.G2D {
               NCLRWriter.WriteRaw(fstream, this.nclr, NCLRWriter.ColorFormat.Format_32bpc_argb);
               break;
             case 3:
-              // RGBA32
+              // BGRA32
               NCLRWriter.WriteRaw(fstream, this.nclr, NCLRWriter.ColorFormat.Format_32bpc_bgra);
               break;
             case 4:

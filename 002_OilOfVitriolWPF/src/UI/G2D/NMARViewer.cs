@@ -370,6 +370,7 @@ namespace OilOfVitriolWPF.UI.G2D
                 {
                     innerAnimProgress[anim]++;
 
+                    int startFrame = innerAnimFrames[anim];
                     while (innerAnimProgress[anim] >= nanr.Abnk[anim].GetDelay(innerAnimFrames[anim]))
                     {
                         innerAnimFrames[anim] = (innerAnimFrames[anim] + 1) % nanr.Abnk[anim].FrameCount;
@@ -378,7 +379,8 @@ namespace OilOfVitriolWPF.UI.G2D
                         if (curMapping.ContainsAnimation(anim)) changed = true;
                         innerAnimProgress[anim] = 0;
                         
-                        if (!ignore0Length)
+                        // Stops once every frame has been passed, as when all delays are 0.
+                        if (!ignore0Length || innerAnimFrames[anim] == startFrame)
                             break;
                     }
                 }
@@ -423,6 +425,7 @@ namespace OilOfVitriolWPF.UI.G2D
 
                 images[i].UnlockBits(data);
                 finalBmp.UnlockBits(outData);
+                images[i].Dispose();
             }
             return finalBmp;
         }

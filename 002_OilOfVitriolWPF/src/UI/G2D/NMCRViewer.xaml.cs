@@ -152,13 +152,15 @@ namespace OilOfVitriolWPF.UI.G2D
 					NANR.ABNK.Animation animation = subViewer.NANR.Abnk[nmcr.Mcbk[currentMap][i].AnimationIndex];
 					// A frame advances once its delay in timer ticks is used up. With zero-length
 					// frames ignored the loop keeps stepping, so frames with delay 0 are skipped
-					// within the same tick; otherwise it stops after one step per tick.
+					// within the same tick, until every frame has been passed; otherwise it stops
+					// after one step per tick.
+					int startFrame = frames[i];
 					while(progress[i] >= animation.GetDelay(frames[i]))
 					{
 						frames[i] = (frames[i] + 1) % animation.FrameCount;
 						progress[i] = 0;
 						awesome = true;
-						if(!ignoreZeroLength) break;
+						if(!ignoreZeroLength || frames[i] == startFrame) break;
 					}
 				}
 				if(awesome) RefreshImage();
@@ -284,13 +286,14 @@ namespace OilOfVitriolWPF.UI.G2D
 				for(int i = 0; i < nanr.Abnk.AnimationCount; i++)
 				{
 					progress[i]++;
+					int startFrame = internalFrames[i];
 					while(progress[i] >= nanr.Abnk[i].GetDelay(internalFrames[i]))
 					{
 						internalFrames[i] = (internalFrames[i] + 1) % nanr.Abnk[i].FrameCount;
 						if(mapping.ContainsAnimation(i))
 							awesome = true;
 						progress[i] = 0;
-						if(!ignoreZeroLength) break;
+						if(!ignoreZeroLength || internalFrames[i] == startFrame) break;
 					}
 				}
 				// Ticks where only unused animations change are added to the current bitmap's

@@ -69,9 +69,8 @@ namespace OilOfVitriolWPF.UI.G2D {
 		}
 		private NCLR NCLR {
 			get {
-				// Reaches two levels down, so a SubViewer whose SubViewer is null throws here
-				// instead of returning null.
-				if (SubViewer != null) return SubViewer.SubViewer.NCLR;
+				// Reaches two levels down, so it is null while either level is missing.
+				if (SubViewer != null && SubViewer.SubViewer != null) return SubViewer.SubViewer.NCLR;
 				return null;
 			}
 		}
