@@ -461,7 +461,7 @@ namespace Glycerin.Archives
 
     class NDirectory : NFile
     {
-        private int dirDum;
+        private int dirNum;
         private uint dirContentsOffset; //pointer into the file refs
 
         private int idxFirstFilePosInFAT;
@@ -474,7 +474,7 @@ namespace Glycerin.Archives
         {
             get
             {
-                return dirDum;
+                return dirNum;
             }
         }
 
@@ -526,12 +526,12 @@ namespace Glycerin.Archives
                 parentNum &= 0x0fff;
 
             contents = new List<NFile>();
-            dirDum = num;
+            dirNum = num;
         }
 
         public NDirectory getDirectory(int num)
         {
-            if (dirDum == num)
+            if (dirNum == num)
                 return this;
 
             NDirectory ret = null;

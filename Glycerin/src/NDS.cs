@@ -28,14 +28,12 @@ public class NDS {
 	private uint offset_0x88, offset_0x8C, offset_0x90, offset_0x94, offset_0x98, offset_0x9C,
 	             offset_0xA0, offset_0xA4, offset_0xA8, offset_0xAC, offset_0xB0, offset_0xB4,
 	             offset_0xB8, offset_0xBC;
-	private byte[] nintentoLogo;
+	private byte[] nintendoLogo;
 	private ushort nintendoLogoCRC, headerCRC;
 	private byte[] padding4;
 
 	public NDS(BinaryReader reader) {
-		// Captured before any read, but nothing later uses it. Every field is read relative to
-		// wherever the caller left the stream.
-		long headerStart = reader.BaseStream.Position;
+		// Every field is read relative to wherever the caller left the stream.
 		gameTitle = Utils.ReadString(reader, 12);
 		// Read as raw chars rather than through Utils.ReadString, so all four characters are kept
 		// as they are.
@@ -93,7 +91,7 @@ public class NDS {
 		offset_0xBC = reader.ReadUInt32();
 		// This and the next two reads take 156 + 2 + 2 bytes, ending the logo block at 0x160. The
 		// 160 padding bytes that follow bring the whole read to 0x200 bytes.
-		nintentoLogo = reader.ReadBytes(156);
+		nintendoLogo = reader.ReadBytes(156);
 		nintendoLogoCRC = reader.ReadUInt16();
 		headerCRC = reader.ReadUInt16();
 		padding4 = reader.ReadBytes(160);

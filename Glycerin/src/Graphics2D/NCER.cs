@@ -24,7 +24,7 @@ public class NCER : NitroFile {
 			// own header.
 			string sectionMagic = new(reader.ReadChars(4));
 			reader.BaseStream.Position -= 4;
-			long reset = reader.BaseStream.Position;
+			long sectionStart = reader.BaseStream.Position;
 
 			NitroSection section;
 			switch (sectionMagic) {
@@ -57,7 +57,7 @@ public class NCER : NitroFile {
 
 			// Jumps to the next section using the size the section declares, so any bytes a
 			// section parser did not consume are skipped.
-			reader.BaseStream.Position = reset + section.SectionSize;
+			reader.BaseStream.Position = sectionStart + section.SectionSize;
 		}
 	}
 
@@ -241,11 +241,11 @@ public class NCER : NitroFile {
 				// 1: display/double size
 				// 2: hide
 				// 3: hide (double size?)
-				bool display = (attribute0 & 0x100) > 0;
-				bool rotateScale = (attribute0 & 0x200) > 0;
+				bool rotateScale = (attribute0 & 0x100) > 0;
+				bool doubleSize = (attribute0 & 0x200) > 0;
 				// Double size applies only when bit 8 is set. In that case bit 9 is read as double
 				// size; otherwise it is ignored.
-				if (display) DoubleSize = rotateScale;
+				if (rotateScale) DoubleSize = doubleSize;
 				else DoubleSize = false;
 				int mode = (attribute0 >> 10) & 3;
 				switch (mode) {
@@ -275,7 +275,7 @@ public class NCER : NitroFile {
 				if (X >= 256) X -= 512;
 				// When bit 8 is set, bits 9 through 13 hold a parameter selection instead of flip
 				// bits, so both flips are forced off.
-				if (display) {
+				if (rotateScale) {
 					// R/S paramaters...
 					int rsSelect = (attribute1 >> 9) & 0x1F;
 					if (rsSelect != 0) Utils.Warning("OAM has nonzero R/S parameter selection;"

@@ -26,13 +26,13 @@ namespace Glycerin.Graphics2D
 		public NCGR(BinaryReader reader) : base(reader, "RGCN")
 		{
 			Utils.AssertIDE(SectionCount <= 2, "NCGR has more than 2 ({0}) sections. Only CHAR and CPOS are known possible subsections.", SectionCount);
-			long charEnd = reader.BaseStream.Position;
+			long charStart = reader.BaseStream.Position;
 			
 			Char = new CHAR(reader);
 			
 			if (SectionCount > 1)
 			{
-				reader.BaseStream.Position = charEnd + Char.SectionSize;
+				reader.BaseStream.Position = charStart + Char.SectionSize;
 				Cpos = new CPOS(reader);
 			}
 			else

@@ -59,15 +59,15 @@ namespace Glycerin.Graphics2D
 				int beefConst = reader.ReadUInt16();
 				Utils.AssertIDE(beefConst == 0xBEEF, "BEEF constant is not constant (0x{0:X4})", beefConst);
 				
-				uint dataSectionOffset = reader.ReadUInt32();
 				uint headerSectionOffset = reader.ReadUInt32();
+				uint dataSectionOffset = reader.ReadUInt32();
 
 				if (reader.ReadUInt32() != 0 || reader.ReadUInt32() != 0)
 				{
 					Utils.Warning("Padding u32's in MCBK are not padding.");
 				}
 				
-				reader.BaseStream.Position = startpos + dataSectionOffset;
+				reader.BaseStream.Position = startpos + headerSectionOffset;
 				
 				maps = new Mapping[numanims];
 				for (int i = 0; i < numanims; i++)
@@ -78,7 +78,7 @@ namespace Glycerin.Graphics2D
 				
 				for (int i = 0; i < numanims; i++)
 				{
-					reader.BaseStream.Position = startpos + headerSectionOffset;
+					reader.BaseStream.Position = startpos + dataSectionOffset;
 					this[i].ReadData(reader);
 				}
 			}
@@ -144,7 +144,7 @@ namespace Glycerin.Graphics2D
 				}
 				
 				/// <summary>
-				/// Returns the length <see cref="AnimationBank.Animation"/> with index <see cref="MapData.AnimationIndex"/>.
+				/// Returns the length <see cref="NANR.ABNK.Animation"/> with index <see cref="MapData.AnimationIndex"/>.
 				/// </summary>
 				/// <param name="nanr">The animation resource the animation indices refer to.</param>
 				/// <returns>The number of frames after which all parts end at the same time.</returns>
@@ -194,7 +194,7 @@ namespace Glycerin.Graphics2D
 				}
 				
 				/// <summary>
-				/// Checks if this mapping consists out of the given animation from the <see cref="AnimationBank"/>, specified by its index.
+				/// Checks if this mapping consists out of the given animation from the <see cref="NANR.ABNK"/>, specified by its index.
 				/// </summary>
 				/// <param name="index">The index to check for.</param>
 				/// <returns>True if that animation was found in this multicell animation, false otherwise.</returns>
@@ -211,14 +211,14 @@ namespace Glycerin.Graphics2D
 			}
 			
 			/// <summary>
-			/// Simple data structure representing a <see cref="AnimationBank.Animation"/>/position/priority tuple.
+			/// Simple data structure representing a <see cref="NANR.ABNK.Animation"/>/position/priority tuple.
 			/// </summary>
 			public class MapData
 			{
 				byte unknown;
 				
 				/// <summary>
-				/// Index of the animation in the <see cref="AnimationBank"/>.
+				/// Index of the animation in the <see cref="NANR.ABNK"/>.
 				/// </summary>
 				public int AnimationIndex { get; private set; }
 				

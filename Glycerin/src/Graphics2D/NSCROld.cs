@@ -123,8 +123,8 @@ namespace Glycerin.Graphics2D {
                     // Taking &data[0] on an empty array would throw, so the fixed block is skipped
                     // then.
                     if (data.Length > 0) {
-                        fixed (int* pend =&data[0]) {
-                            int* p = pend;
+                        fixed (int* pstart =&data[0]) {
+                            int* p = pstart;
                             for (int i = 0; i <data.Length; i++) {
                                 *p++ = reader.ReadUInt16();
                             }

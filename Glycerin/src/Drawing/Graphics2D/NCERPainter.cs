@@ -41,16 +41,16 @@ namespace Glycerin.Drawing.Graphics2D
                 int* down = bits + (4 - t) * w;
                 int* bdown = down + w - 5;
                 int* borg = org + (h - 5) * w;
-                int red = unchecked((int)0xFFFF00FF);
+                int purple = unchecked((int)0xFFFF00FF);
                 for (int i = 1; i < 4; i++)
                 {
-                    org[i * w] = red;
-                    borg[i * w] = red;
+                    org[i * w] = purple;
+                    borg[i * w] = purple;
                 }
                 for (int i = 1; i < 4; i++)
                 {
-                    down[i] = red;
-                    bdown[i] = red;
+                    down[i] = purple;
+                    bdown[i] = purple;
                 }
             }
             bitmap.UnlockBits(bd);

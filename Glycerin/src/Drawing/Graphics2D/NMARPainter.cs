@@ -11,7 +11,7 @@ namespace Glycerin.Drawing.Graphics2D {
         /// Builds the index image for one NMCR mapping and shifts its bounds by the frame
         /// displacement so they share the animation's coordinates.
         /// </summary>
-        public static byte[] FoMA2Idsx(NANR.ABNK.FrameData frame, FrameSet frames, NMCR nmcr, NANR nanr, NCER ncer, NCGR ncgr,
+        public static byte[] FoMA2Idxs(NANR.ABNK.FrameData frame, FrameSet frames, NMCR nmcr, NANR nanr, NCER ncer, NCGR ncgr,
                             bool ignore0length,
                             out int fxMin, out int fxMax, out int fyMin, out int fyMax) {
             // Frames of type 1 are rejected before any drawing.
@@ -51,7 +51,7 @@ namespace Glycerin.Drawing.Graphics2D {
 
             Bitmap bmp = new Bitmap(width, height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             int fxMin, fxMax, fyMin, fyMax;
-            byte[] bimg = FoMA2Idsx(animation[frameIdx], innerFrames, nmcr, nanr, ncer, ncgr,
+            byte[] bimg = FoMA2Idxs(animation[frameIdx], innerFrames, nmcr, nanr, ncer, ncgr,
                 ignore0length,  out fxMin, out fxMax, out fyMin, out fyMax);
             // Shifting by 4 - xMin places the animation's minimum x at the 4-pixel margin.
             NANRPainter.PaintFrame(bmp, 4 - xMin, 4 - yMin, bimg,

@@ -77,16 +77,16 @@ namespace Glycerin.Drawing.Graphics2D {
                     ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
             int* ptr = (int*)data.Scan0.ToPointer();
 
-            int tile; int tiledata; bool hflip, vflip;
+            int tile; int palette; bool hflip, vflip;
             byte[] tiledat = new byte[8 * 8];
             int cx = 0, cy = 0, charX = 0, charY = 0;
             for (int id = 0; id < totalTileCount; ++id) {
                 //get tile data through the ramp
-                nscr.Scrn.GetData(id, out tile, out tiledata, out hflip, out vflip);
+                nscr.Scrn.GetData(id, out tile, out palette, out hflip, out vflip);
                 ncgr.Char.CopyTile(tiledat, 0, 8, tile);
 
                 //clut lookup preprocess
-                int charAdd = tiledata * 0x10;
+                int charAdd = palette * 0x10;
                 if (ncgr.Char.ColorDepth == 4) charAdd *= 16;
 
                 int tileRow = charY * tileXperCharY * 8 + cy * 8;

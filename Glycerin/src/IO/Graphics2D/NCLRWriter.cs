@@ -130,14 +130,14 @@ namespace Glycerin.IO.Graphics2D
 			var writer = new BinaryWriter(output);
 			long beginOffset = output.Position;
 			
-			string version = nclr.MagicHeader;
-			for (int i = 0; i < 4; i++) { writer.Write((byte)version[i]); }
+			string magic = nclr.MagicHeader;
+			for (int i = 0; i < 4; i++) { writer.Write((byte)magic[i]); }
 			writer.Write(nclr.VersionStamp);
 			
-			var sectionSize = 16 + nclr.Pltt.SectionSize;
-			if (nclr.Pcmp != null) { sectionSize += nclr.Pcmp.SectionSize; }
+			var fileSize = 16 + nclr.Pltt.SectionSize;
+			if (nclr.Pcmp != null) { fileSize += nclr.Pcmp.SectionSize; }
 			
-			writer.Write(sectionSize);
+			writer.Write(fileSize);
 			writer.Write((ushort)16);
 			
 			if (nclr.Pcmp == null) { writer.Write((ushort)1); }
