@@ -14,11 +14,10 @@ namespace Glycerin
 		/// <returns>this as a floating point number (int part = <c>(i &amp; 0xFFFFF000) &gt;&gt;12</c>).</returns>
 		public static float IntToF32(uint i)
 		{
-			int dec = (int)(i & (uint)0xFFF);
-			int int_ = (int)((i & (uint)0xFFFFF000) >> 12);
+			int dec = (int)(i & 0xFFF);
+			int int_ = (int)((i & 0xFFFFF000) >> 12);
 			if (int_ >= 0x80000) { int_ -= 0x100000; }
-			float res = (float)int_ + (float)dec / (float)0x1000;
-			return res;
+			return int_ + (float)dec / 0x1000;
 		}
 
 		/// <summary>
@@ -28,11 +27,10 @@ namespace Glycerin
 		/// <returns>this sshort as a floating point number.</returns>
 		public static float ShortToV16(ushort s)
 		{
-			int dec = (int)s & 0xFFF; //v16 = Vector16 = Q4.12
+			int dec = s & 0xFFF; //v16 = Vector16 = Q4.12
 			int int_ = (s & 0xF000) >> 12;
 			if (int_ >= 8) { int_ -= 16; }
-			float res = (float)int_ + (float)dec / (float)0x1000;
-			return res;
+			return int_ + (float)dec / 0x1000;
 		}
 		
 		/// <summary>
@@ -54,11 +52,10 @@ namespace Glycerin
 		/// <returns>The fixed point value as a float.</returns>
 		public static float ShortToT16(ushort s)
 		{
-			int dec = (int)s & 0xF; //T16 = 8*Tex Coords per unit, max = 16
+			int dec = s & 0xF; //T16 = 8*Tex Coords per unit, max = 16
 			int int_ = (s & 0xFFF0) >> 4;
 			if (int_ >= 0x800) { int_ -= 0x1000; }
-			float res = (float)int_ + ((float)dec / 16);
-			return res;
+			return int_ + (float)dec / 16;
 		}
 
 		/// <summary>
@@ -68,9 +65,9 @@ namespace Glycerin
 		/// <returns>ARGB color represention of the input</returns>
 		public static int Bgr2Argb(ushort bgr)
 		{
-			int r = ((bgr >> (10)) & 31) << 3;
-			int g = ((bgr >> (5)) & 31) << 3;
-			int b = ((bgr >> (0)) & 31) << 3;
+			int r = ((bgr >> 10) & 31) << 3;
+			int g = ((bgr >> 5) & 31) << 3;
+			int b = (bgr & 31) << 3;
 			
 			return (int)(0xFF000000 | (b << 16) | (g << 8) | r);
 		}

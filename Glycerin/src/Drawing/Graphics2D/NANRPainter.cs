@@ -125,7 +125,7 @@ namespace Glycerin.Drawing.Graphics2D {
             out int xMin, out int xMax, out int yMin, out int yMax) {
             int cStarX, cEndX, cStarY, cEndY; // bounds of the cell
             byte[] cell = NCERPainter.Cell2Idxs(ncer.Cebk[frame.FrameIdx], ncer.Cebk.LeftShift,
-                ncer.Cebk.SubImages, ncgr, ncer.Cebk.Partitions[(int)frame.FrameIdx],
+                ncer.Cebk.SubImages, ncgr, ncer.Cebk.Partitions[frame.FrameIdx],
                 out cStarX, out cEndX, out cStarY, out cEndY);
 
             xMin = cStarX + frame.XDisplacement;
@@ -375,10 +375,10 @@ namespace Glycerin.Drawing.Graphics2D {
                 if (ignore0length && anim.GetDelay(i) == 0)
                     continue;
                 ncer.Cebk[anim[i].FrameIdx].GetBounds(out xMin, out xMax, out yMin, out yMax);
-                axMin = (int)Math.Min(axMin, xMin + anim[i].XDisplacement);
-                axMax = (int)Math.Max(axMax, xMax + anim[i].XDisplacement);
-                ayMin = (int)Math.Min(ayMin, yMin + anim[i].YDisplacement);
-                ayMax = (int)Math.Max(ayMax, yMax + anim[i].YDisplacement);
+                axMin = Math.Min(axMin, xMin + anim[i].XDisplacement);
+                axMax = Math.Max(axMax, xMax + anim[i].XDisplacement);
+                ayMin = Math.Min(ayMin, yMin + anim[i].YDisplacement);
+                ayMax = Math.Max(ayMax, yMax + anim[i].YDisplacement);
             }
         }
     }

@@ -51,7 +51,7 @@ namespace Glycerin.IO.Graphics2D {
             bw.Write(ncgr.Char.Unknown3);//uint
             //-----Attention-----
             byte[] data = (byte[])ncgr.Char.Data.Clone();
-            int dataSize = (int)data.Length;
+            int dataSize = data.Length;
             // If 4bits per pixel, data will be half as long in the NCGR file unless color != i/16
             if (ncgr.Char.ColorDepth == 3) {
                 dataSize /= 2;
