@@ -48,11 +48,11 @@ namespace OilOfVitriol.Utils
             int* targetData = (int*)imageData.Scan0.ToPointer();
             try
             {
-                foreach (Bitmap possibile in images)
+                foreach (Bitmap possible in images)
                 {
-                    if (possibile.Width == image.Width && possibile.Height == image.Height)
+                    if (possible.Width == image.Width && possible.Height == image.Height)
                     {
-                        BitmapData possibleData = possibile.LockBits(new Rectangle(0, 0, possibile.Width, possibile.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                        BitmapData possibleData = possible.LockBits(new Rectangle(0, 0, possible.Width, possible.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
                         try
                         {
                             int* possi = (int*)possibleData.Scan0.ToPointer();
@@ -61,15 +61,15 @@ namespace OilOfVitriol.Utils
                             // Pixels are compared as one continuous run, which works because
                             // 32bppArgb locks have no row padding. target restarts at the first
                             // pixel for each candidate.
-                            for (int r = 0; r < possibile.Height && sameImage; r++)
-                                for (int c = 0; c < possibile.Width && sameImage; c++)
+                            for (int r = 0; r < possible.Height && sameImage; r++)
+                                for (int c = 0; c < possible.Width && sameImage; c++)
                                     sameImage = (*(possi++) == *(target++));
                             if (sameImage)
                                 return true;
                         }
                         finally
                         {
-                            possibile.UnlockBits(possibleData);
+                            possible.UnlockBits(possibleData);
                         }
                     }
                 }

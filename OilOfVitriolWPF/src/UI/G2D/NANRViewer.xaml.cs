@@ -152,12 +152,12 @@ namespace OilOfVitriolWPF.UI.G2D {
                 this.DisplayError("NCER, NCGR and NCLR resources are also required to draw a NANR.");
                 return;
             }
-            Boolean iterAll = this.showFramesItem.IsChecked, drawOrigin = this.drawOriginItem.IsChecked, draw0 = this.draw0Item.IsChecked, new0 = this.ignore0lengthItem.IsChecked;
+            Boolean iterAll = this.showFramesItem.IsChecked, drawOrigin = this.drawOriginItem.IsChecked, draw0 = this.draw0Item.IsChecked, ignore0length = this.ignore0lengthItem.IsChecked;
             if (iterAll) {
                 this.animStack.Children.Clear();
                 for (int i = 0; i < nanr.Abnk.AnimationCount; i++) {
                     try {
-                        System.Drawing.Bitmap current = NANRPainter.Animation2BMP(nanr.Abnk[i], ncer, ncgr, nclr, drawOrigin, draw0, new0);
+                        System.Drawing.Bitmap current = NANRPainter.Animation2BMP(nanr.Abnk[i], ncer, ncgr, nclr, drawOrigin, draw0, ignore0length);
                         Image img = new Image();
                         img.Source = ImageUtils.BMP2BitmapSource(current);
                         animStack.Children.Add(img);
@@ -178,7 +178,7 @@ namespace OilOfVitriolWPF.UI.G2D {
                     BitmapSource cachedImg = this.frameCache[currentFrame];
                     if (cachedImg == null) {
                         Int32 left, right, top, bottom;
-                        NANRPainter.GetAnimationBounds(this.nanr.Abnk[this.currentAnimation], ncer, new0, out left, out right, out top, out bottom);
+                        NANRPainter.GetAnimationBounds(this.nanr.Abnk[this.currentAnimation], ncer, ignore0length, out left, out right, out top, out bottom);
                         // The bounds are widened to always include the origin (0,0). This gives
                         // every frame of the animation the same canvas, so cached frames line up
                         // while playing. The export below uses the same widening so exported
@@ -386,10 +386,10 @@ namespace OilOfVitriolWPF.UI.G2D {
 
 			try {
 				String path = sfd.FileName;
-				Boolean new0 = this.ignore0lengthItem.IsChecked;
+				Boolean ignore0length = this.ignore0lengthItem.IsChecked;
 				NANR.ABNK.Animation anim = this.nanr.Abnk[this.currentAnimation];
 				Int32 left, right, top, bottom;
-				NANRPainter.GetAnimationBounds(anim, ncer, new0, out left, out right, out top, out bottom);
+				NANRPainter.GetAnimationBounds(anim, ncer, ignore0length, out left, out right, out top, out bottom);
 				left = Math.Min(0, left); right = Math.Max(0, right);
 				top = Math.Min(0, top); bottom = Math.Max(0, bottom);
 				using (FileStream fs = File.Create(path)) {
@@ -400,7 +400,7 @@ namespace OilOfVitriolWPF.UI.G2D {
 							// The APNG writer needs the frame count in advance. When zero-length
 							// frames are skipped, it must match the number of frames actually
 							// written in the loop below.
-							apng = new APngWriter(fs, new0 ? anim.Non0LengthFrameCount : anim.FrameCount, 0);
+							apng = new APngWriter(fs, ignore0length ? anim.Non0LengthFrameCount : anim.FrameCount, 0);
 							break;
 						case 2:
 							apng = new AGifWriter(fs);
@@ -410,7 +410,7 @@ namespace OilOfVitriolWPF.UI.G2D {
 					for (Int32 i = 0; i < anim.FrameCount; i++) {
 						// Skipping here has to follow the same rule as Non0LengthFrameCount above,
 						// or the declared frame count would not match the frames written.
-						if (new0 && anim.GetDelay(i) == 0) continue;
+						if (ignore0length && anim.GetDelay(i) == 0) continue;
 						System.Drawing.Bitmap frame = NANRPainter.Frame2BMP(anim[i], ncer, ncgr, nclr, 0, 0, left, right, top, bottom, draw0, drawOrigin);
                         // Delays are stored in console frames and converted to milliseconds for
                         // the writer. For example, a delay of 3 becomes 3 times DSFrameDelay.

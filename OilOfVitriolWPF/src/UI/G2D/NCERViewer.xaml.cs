@@ -241,8 +241,7 @@ namespace OilOfVitriolWPF.UI.G2D
         private Bitmap GetCurrentAsBitmap()
         {
             int cell = cellsBox.SelectedIndex;
-            Bitmap bitmap = NCERPainter.Cell2BMP(ncer.Cebk[cell], ncer.Cebk.LeftShift, ncer.Cebk.SubImages, NCGR, ncer.Cebk.Partitions[cell], NCLR, drawOriginItem.IsChecked, draw0Item.IsChecked);
-            return bitmap;
+            return NCERPainter.Cell2BMP(ncer.Cebk[cell], ncer.Cebk.LeftShift, ncer.Cebk.SubImages, NCGR, ncer.Cebk.Partitions[cell], NCLR, drawOriginItem.IsChecked, draw0Item.IsChecked);
         }
 
         public void CopyToClipboard(object sender, RoutedEventArgs e)

@@ -172,7 +172,7 @@ namespace OilOfVitriolWPF.UI.G2D
 
             // Returns quietly until the first tick has created the inner frame set, so a fresh
             // animation shows nothing until it is ticked once.
-            if (nmar == null || innerAnimFrames == null || subViewer == null || nmar == null)
+            if (nmar == null || innerAnimFrames == null || subViewer == null)
                 return;
 
             NMCR nmcr = subViewer.NMCR;

@@ -144,7 +144,7 @@ namespace OilOfVitriolWPF.UI.G2D
 			{
 				// Set when any part changed frame, so the image is only redrawn on ticks that
 				// change something.
-				bool awesome = false;
+				bool frameChanged = false;
 				bool ignoreZeroLength = subViewer.ignore0lengthItem.IsChecked;
 				for(int i = 0; i < progress.Length; i++)
 				{
@@ -159,11 +159,11 @@ namespace OilOfVitriolWPF.UI.G2D
 					{
 						frames[i] = (frames[i] + 1) % animation.FrameCount;
 						progress[i] = 0;
-						awesome = true;
+						frameChanged = true;
 						if(!ignoreZeroLength || frames[i] == startFrame) break;
 					}
 				}
-				if(awesome) RefreshImage();
+				if(frameChanged) RefreshImage();
 			}
 			catch(Exception ex)
 			{
@@ -282,7 +282,7 @@ namespace OilOfVitriolWPF.UI.G2D
 					delays.Add(0);
 				}
 				delays[count] += 1;
-				bool awesome = false;
+				bool frameChanged = false;
 				for(int i = 0; i < nanr.Abnk.AnimationCount; i++)
 				{
 					progress[i]++;
@@ -291,27 +291,21 @@ namespace OilOfVitriolWPF.UI.G2D
 					{
 						internalFrames[i] = (internalFrames[i] + 1) % nanr.Abnk[i].FrameCount;
 						if(mapping.ContainsAnimation(i))
-							awesome = true;
+							frameChanged = true;
 						progress[i] = 0;
 						if(!ignoreZeroLength || internalFrames[i] == startFrame) break;
 					}
 				}
 				// Ticks where only unused animations change are added to the current bitmap's
 				// delay instead of starting a new one.
-				if(awesome)
+				if(frameChanged)
 					count++;
 			}
 			return maps;
 		}
 		unsafe Bitmap GetAllFramesAsBitmap()
 		{
-			// ReSharper disable UnusedVariable
-			NANR nanr = NANR;
-			NCER ncer = NCER;
-			NCGR ncgr = NCGR;
-			NCLR nclr = NCLR;
 			List<int> frameDelays;
-			// ReSharper restore UnusedVariable
 			List<Bitmap> maps = GetAllFrames(out frameDelays);
 			int height = maps[0].Height;
 			// Assumes every frame has the width and height of the first one; the strip is that
@@ -330,9 +324,9 @@ namespace OilOfVitriolWPF.UI.G2D
 				// Copies row by row: each row writes the source width, then jumps the rest of the
 				// destination stride so the next row starts at column x. Stride / 4 works because
 				// both bitmaps are 32 bits per pixel.
-				for(int srcX = 0; srcX < srcUnsafe.Height; srcX++)
+				for(int row = 0; row < srcUnsafe.Height; row++)
 				{
-					for(int destX = 0; destX < srcUnsafe.Width; destX++)
+					for(int col = 0; col < srcUnsafe.Width; col++)
 						*destPointer++ = *srcPointer++;
 					destPointer += destUnsafe.Stride / 4 - srcUnsafe.Width;
 				}
